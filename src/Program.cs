@@ -8,6 +8,15 @@ using Lidgren = LiteNetLib;
 
 namespace Client;
 
+public static class Program
+{
+    public static void Main()
+    {
+        using var game = new ClientGame();
+        game.Run();
+    }
+}
+
 public sealed partial class ClientGame : Game
 {
     private GameSim.PlayerState _player = null!;
