@@ -78,14 +78,34 @@ public sealed partial class ClientGame : Game
             _mouseCentered = true;
         }
 
+        bool Pressed(Keys k) => keys.IsKeyDown(k) && _prevKeys.IsKeyUp(k);
+        _edges.Jump |= Pressed(Keys.Space);
+        _edges.Dodge |= Pressed(Keys.LeftControl);
+        _edges.Attack |= mouse.LeftButton == ButtonState.Pressed && _prevMouse.LeftButton == ButtonState.Released;
+        _edges.Strong |= mouse.RightButton == ButtonState.Pressed && _prevMouse.RightButton == ButtonState.Released;
+        _edges.Reload |= Pressed(Keys.R);
+        _edges.Skill |= Pressed(Keys.E);
+        _edges.NextSkill |= Pressed(Keys.Q);
+        for (int i = 0; i < 9; i++)
+            if (Pressed(Keys.D1 + i)) _edges.SelectWeapon = (WeaponType)i;
         _prevKeys = keys;
         _prevMouse = mouse;
+
+        var input = _edges;
+        input.MoveForward = (keys.IsKeyDown(Keys.W) ? 1f : 0f) - (keys.IsKeyDown(Keys.S) ? 1f : 0f);
+        input.MoveRight = (keys.IsKeyDown(Keys.D) ? 1f : 0f) - (keys.IsKeyDown(Keys.A) ? 1f : 0f);
+        input.Yaw = _yaw;
+        input.Pitch = _pitch;
+        input.Sprint = keys.IsKeyDown(Keys.LeftShift);
+        input.Guard = keys.IsKeyDown(Keys.F);
+        input.AttackHeld = mouse.LeftButton == ButtonState.Pressed;
 
         const float tick = 1f / SimConfig.TickRate;
         _tickAccum = MathF.Min(_tickAccum + dt, 0.25f);
         while (_tickAccum >= tick)
         {
-            _world.Step(new Dictionary<int, PlayerInput> { [_player.Id] = _edges });
+            _world.Step(new Dictionary<int, PlayerInput> { [_player.Id] = input });
+            input = input with { Jump = false, Dodge = false, Attack = false, Strong = false, Reload = false, Skill = false, NextSkill = false, SelectWeapon = null };
             _edges = default;
             _tickAccum -= tick;
         }

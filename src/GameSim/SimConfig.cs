@@ -17,6 +17,7 @@ public static class SimConfig
     public static float DodgeDuration = 0.35f;
     public static float WallRunTime = 1.1f;
     public static float WallRunMinSpeed = 2f;
+    public static float WallRunMinHeight = 0.6f;
     public static float WallKickSpeed = 7f;
     public static float ArenaHalfSize = 16f;
     public static float WallHeight = 5f;
