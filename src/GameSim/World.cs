@@ -49,8 +49,11 @@ public sealed partial class World
     private void UpdatePlayer(PlayerState p, in PlayerInput input)
     {
         p.StateTime += Dt;
+        AgeCondition(p);
         p.FacingYaw = input.Yaw;
+        if (input.SelectWeapon is { } weapon) SelectWeapon(p, weapon);
         Move(p, input);
+        if (Melee.IsMelee(p.ActiveWeapon)) UpdateMelee(p, input);
     }
 
     private void Move(PlayerState p, in PlayerInput input)
@@ -119,6 +122,7 @@ public sealed partial class World
             if (p.StateTime >= SimConfig.DodgeDuration) SetState(p, MovementState.Grounded);
         }
 
+        AttackMotion(p);
         p.Position += p.Velocity * Dt;
         if (p.Position.Y <= 0f && p.State is MovementState.Airborne or MovementState.WallRun)
         {
