@@ -51,7 +51,7 @@ public sealed partial class ClientGame : Game
         public float Life;
     }
 
-    private const float ShoulderOffset = 0.35f;
+    private const float ShoulderOffset = 0.45f;
     private const float CamDistance = 3.5f;
     private const float NumberLife = 0.9f;
 

@@ -8,6 +8,7 @@ namespace Client;
 public sealed partial class ClientGame : Game
 {
     private const float MouseSensitivity = 0.0035f;
+    private const float AimDistance = 12f;
     private static readonly Color[] PlayerColors = { new(90, 150, 255), new(235, 90, 90), new(230, 170, 60) };
 
     private readonly GraphicsDeviceManager _graphics;
@@ -137,16 +138,18 @@ public sealed partial class ClientGame : Game
         _dyn.Clear();
         _dynAlpha.Clear();
 
-        // Third-person camera over the right shoulder, pulled back along the look direction.
+        // Third-person camera over the right shoulder, turned to meet the eye's line (where shots go) at AimDistance.
         var look = new Vector3(MathF.Sin(_yaw) * MathF.Cos(_pitch), MathF.Sin(_pitch), MathF.Cos(_yaw) * MathF.Cos(_pitch));
-        var camRight = Vector3.Normalize(Vector3.Cross(look, Vector3.Up));
-        var camUp = Vector3.Cross(camRight, look);
-        var eye = ToXna(_player.Position) + new Vector3(0f, SimConfig.EyeHeight, 0f) + camRight * ShoulderOffset;
-        var camPos = eye - look * CamDistance;
+        var eye = ToXna(_player.Position) + new Vector3(0f, SimConfig.EyeHeight, 0f);
+        var aim = eye + look * AimDistance;
+        var camPos = eye - look * CamDistance + Vector3.Normalize(Vector3.Cross(look, Vector3.Up)) * ShoulderOffset;
         float inside = SimConfig.ArenaHalfSize - 0.2f;
         camPos = new Vector3(Math.Clamp(camPos.X, -inside, inside), MathF.Max(0.2f, camPos.Y), Math.Clamp(camPos.Z, -inside, inside));
         camPos += new Vector3(_rng.NextSingle() - 0.5f, _rng.NextSingle() - 0.5f, _rng.NextSingle() - 0.5f) * _shake;
-        _effect.View = Matrix.CreateLookAt(camPos, camPos + look, Vector3.Up);
+        look = Vector3.Normalize(aim - camPos);
+        var camRight = Vector3.Normalize(Vector3.Cross(look, Vector3.Up));
+        var camUp = Vector3.Cross(camRight, look);
+        _effect.View = Matrix.CreateLookAt(camPos, aim, Vector3.Up);
         _effect.Projection = Matrix.CreatePerspectiveFieldOfView(MathHelper.ToRadians(70f),
             GraphicsDevice.Viewport.AspectRatio, 0.05f, 300f);
         _effect.World = Matrix.Identity;

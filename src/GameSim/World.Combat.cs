@@ -12,6 +12,10 @@ public sealed partial class World
         p.AttackPhase = AttackPhase.Idle;
         p.AttackTime = 0f;
         p.GuardActive = false;
+        p.ReloadTimer = p.ShotCooldown = p.RailCharge = 0f;
+        p.RailCharging = false;
+        p.BurstLeft = 0;
+        p.Ammo = Melee.IsMelee(weapon) ? 0 : Ranged.Spec(weapon).Magazine;
     }
 
     private static void AgeCondition(PlayerState p)

@@ -54,6 +54,7 @@ public sealed partial class World
         if (input.SelectWeapon is { } weapon) SelectWeapon(p, weapon);
         Move(p, input);
         if (Melee.IsMelee(p.ActiveWeapon)) UpdateMelee(p, input);
+        else UpdateRanged(p, input);
     }
 
     private void Move(PlayerState p, in PlayerInput input)
