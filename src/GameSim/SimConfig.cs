@@ -32,6 +32,7 @@ public static class SimConfig
     public static float SkillTime = 4f;
     public static float SkillCooldown = 6f;
     public static float ChainsRange = 12f;
+    public static float ChainsArcDeg = 90f;
     public static float BindTime = 2.5f;
     public static float ShurikenRange = 10f;
     public static float ShurikenArcDeg = 90f;

@@ -107,10 +107,16 @@ public sealed partial class World
 
     private void Damage(PlayerState attacker, PlayerState target, float amount, ConditionType condition, float conditionDuration)
     {
+        if (Using(target, SkillType.Invincible)) return;
         var dir = Flat(target.Position - attacker.Position);
         dir = dir.LengthSquared() > 1e-4f ? Vector3.Normalize(dir) : Forward(attacker.FacingYaw);
         bool fromFront = Vector3.Dot(Forward(target.FacingYaw), dir) < 0f;
-        if (fromFront && target.GuardActive)
+        if (fromFront && Using(target, SkillType.LaserSword))
+        {
+            target.ShieldBlockTick = Tick;
+            return;
+        }
+        if (fromFront && (target.GuardActive || Using(target, SkillType.Shield)))
         {
             amount *= 0.5f;
             condition = ConditionType.None;

@@ -52,6 +52,7 @@ public sealed partial class World
         AgeCondition(p);
         p.FacingYaw = input.Yaw;
         if (input.SelectWeapon is { } weapon) SelectWeapon(p, weapon);
+        UpdateSkills(p, input);
         Move(p, input);
         if (Melee.IsMelee(p.ActiveWeapon)) UpdateMelee(p, input);
         else UpdateRanged(p, input);
@@ -124,6 +125,7 @@ public sealed partial class World
         }
 
         AttackMotion(p);
+        AnchorMotion(p);
         p.Position += p.Velocity * Dt;
         if (p.Position.Y <= 0f && p.State is MovementState.Airborne or MovementState.WallRun)
         {
