@@ -180,10 +180,11 @@ public sealed partial class ClientGame : Game
         if (verts.Count < 3) return;
         GraphicsDevice.BlendState = blend;
         GraphicsDevice.DepthStencilState = depth;
+        var array = verts.ToArray();
         foreach (var pass in _effect.CurrentTechnique.Passes)
         {
             pass.Apply();
-            GraphicsDevice.DrawUserPrimitives(PrimitiveType.TriangleList, verts.ToArray(), 0, verts.Count / 3);
+            GraphicsDevice.DrawUserPrimitives(PrimitiveType.TriangleList, array, 0, array.Length / 3);
         }
     }
 
