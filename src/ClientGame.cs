@@ -249,8 +249,7 @@ public sealed partial class ClientGame : Game
             DrawBody(dyn, renderPos + new Vector3(0f, 0.22f, 0f), renderYaw, bodyColor, 0f, 0f);
             DrawHand(dyn, renderPos + new Vector3(0f, 0.1f, 0f) + vis.fwd * ShoulderOffset, renderYaw, new Color(255, 200, 120));
             DrawFoot(dyn, renderPos + new Vector3(0f, 0.08f, 0f) - vis.fwd * ShoulderOffset, renderYaw, new Color(150, 160, 190));
-            AddHpBar(dyn, ps, renderPos, camRight, camUp);
-            return;
+            goto skillTint; // the Invincible tint and the Cloak below still apply
         }
 
         // Animation state
@@ -784,6 +783,7 @@ public sealed partial class ClientGame : Game
             }
         }
         }
+        skillTint:
         // Invincible: all-black tint over every vertex of this character (skipped during hit flash).
         if (ps.SkillActive && ps.EquippedSkill == SkillType.Invincible && vis.HitFlash <= 0f)
         {

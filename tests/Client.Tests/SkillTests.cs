@@ -17,6 +17,13 @@ public class SkillTests
         game.Frames(1);
         Assert.Equal(SkillType.Cloak, game._world.Players[0].EquippedSkill);
         Assert.True(game._dynAlpha.Count > 100);
+
+        // A stunned player under Cloak is see-through too, without its HP bar: only player 2's bar is left.
+        var other = game._world.Players[1];
+        (other.EquippedSkill, other.SkillActive, other.SkillTimer) = (SkillType.Cloak, true, 100f);
+        (other.Condition, other.ConditionDuration) = (ConditionType.Stunned, 100f);
+        game.Frames(1);
+        Assert.Equal(6, game._dyn.Count(v => v.Color == new Microsoft.Xna.Framework.Color(110, 230, 110)));
     }
 
     // Player 0 at the origin facing +Z with `skill` equipped; the others far away.
