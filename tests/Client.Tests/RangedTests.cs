@@ -47,6 +47,10 @@ public class RangedTests
         Assert.Equal(SimConfig.ArenaHalfSize, p.LastShotHit.Z, 3);
         world.Step(new PlayerInput { Attack = true, Pitch = -0.5f }, 20);
         Assert.Equal(0f, p.LastShotHit.Y, 3);
+        near.Position = new Vector3(0f, 0f, 1f);
+        p.Position = new Vector3(0f, 1.3f, 0f); // from above, down through the top of its head
+        world.Step(new PlayerInput { Attack = true, Pitch = -MathF.PI / 4f });
+        Assert.True(near.Hp < SimConfig.MaxHp);
 
         (world, p) = Armed(WeaponType.Shotgun);
         world.Step(new PlayerInput { Attack = true });
