@@ -78,6 +78,7 @@ public sealed partial class ClientGame : Game
             Mouse.SetPosition(cx, cy);
             _mouseCentered = true;
         }
+        else _mouseCentered = false; // the cursor moves freely meanwhile: re-centre before reading it again
 
         bool Pressed(Keys k) => keys.IsKeyDown(k) && _prevKeys.IsKeyUp(k);
         _edges.Jump |= Pressed(Keys.Space);

@@ -1,4 +1,5 @@
 using System.Numerics;
+using System.Reflection;
 using GameSim;
 
 namespace Client.Tests;
@@ -20,6 +21,21 @@ public class MovementTests
         game.Frames(60);
         Assert.Equal(MovementState.Grounded, player.State);
         Assert.Equal(0f, game._vis[0].acroPitch);
+    }
+
+    [Fact]
+    public void TheCursorMovedWhileTheWindowIsInactiveDoesNotTurnTheCamera()
+    {
+        using var game = Harness.Start();
+        // Focus is the platform's to set: as when the window loses it and gets it back.
+        var platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(game)!;
+        var isActive = platform.GetType().GetProperty("IsActive")!;
+        isActive.SetValue(platform, false);
+        game.Frames(1);
+        Microsoft.Xna.Framework.Input.Mouse.SetPosition(100, 100);
+        isActive.SetValue(platform, true);
+        game.Frames(2);
+        Assert.Equal(0f, game._world.Players[0].FacingYaw);
     }
 
     private static float DistanceIn30Ticks(PlayerInput input, Action<PlayerState, World>? before = null)
