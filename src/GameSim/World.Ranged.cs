@@ -104,7 +104,7 @@ public sealed partial class World
         float a = d.LengthSquared(), b = 2f * Vector3.Dot(o, d), c = o.LengthSquared() - SimConfig.PlayerRadius * SimConfig.PlayerRadius;
         float disc = b * b - 4f * a * c;
         if (a < 1e-8f || disc < 0f) return float.PositiveInfinity;
-        float tIn = (-b - MathF.Sqrt(disc)) / (2f * a), tOut = (-b + MathF.Sqrt(disc)) / (2f * a);
+        float root = MathF.Sqrt(disc), tIn = (-b - root) / (2f * a), tOut = (-b + root) / (2f * a);
         float y = from.Y + dir.Y * tIn - target.Position.Y;
         // Above or below the side entry, the ray can still come in through the top or bottom cap before it leaves.
         float t = y >= 0f && y <= SimConfig.PlayerHeight ? tIn : (Math.Clamp(y, 0f, SimConfig.PlayerHeight) - y) / dir.Y + tIn;
