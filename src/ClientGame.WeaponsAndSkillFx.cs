@@ -217,7 +217,7 @@ public sealed partial class ClientGame : Game
             for (int i = 0; i < 10; i++)
             {
                 float ang = time * 6f + i / 10f * MathF.PI * 2;
-                float rad = ShoulderOffset + p * 0.5f;
+                float rad = 0.45f + p * 0.5f;
                 var c = rp + new Vector3(MathF.Cos(ang) * rad, 0.25f + i * 0.09f + p * 0.4f, MathF.Sin(ang) * rad);
                 AddOrientedBox(dyn, c, new Vector3(0.05f, 0.032f, 0.05f), ang, mag * (1f - p * 0.7f));
             }

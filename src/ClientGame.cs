@@ -29,7 +29,7 @@ public sealed partial class ClientGame : Game
             {
                 hitDir = Vector3.Normalize(hitDir);
                 SpawnBurst(hc + hitDir * 0.15f, hitDir * 1.2f + Vector3.Up * 0.6f, 8,
-                    new Color(255, 150, 70), CamDistance, 2.2f, 0.06f, 0.3f);
+                    new Color(255, 150, 70), 3.5f, 2.2f, 0.06f, 0.3f);
             }
             AddShake(0.045f);
             SpawnDamageNumber(renderPos + new Vector3(0f, 1.35f, 0f), vis.LastHp - ps.Hp);
@@ -226,7 +226,7 @@ public sealed partial class ClientGame : Game
             }
             else if (vis.PrevState == MovementState.WallRun && ps.State == MovementState.Airborne)
             {
-                var grip = renderPos + new Vector3(0f, ShoulderOffset, 0f) - wn * 0.34f;
+                var grip = renderPos + new Vector3(0f, 0.45f, 0f) - wn * 0.34f;
                 SpawnBurst(grip, wn + new Vector3(0f, 0.8f, 0f), 14, new Color(140, 220, 255), 3.2f, 1.6f, 0.1f, 0.5f);
                 SpawnBurst(grip, wn, 8, Color.White, 1.5f, 2.2f, 0.07f, 0.35f);
             }
@@ -247,8 +247,8 @@ public sealed partial class ClientGame : Game
         if (ps.Condition == ConditionType.Stunned)
         {
             DrawBody(dyn, renderPos + new Vector3(0f, 0.22f, 0f), renderYaw, bodyColor, 0f, 0f);
-            DrawHand(dyn, renderPos + new Vector3(0f, 0.1f, 0f) + vis.fwd * ShoulderOffset, renderYaw, new Color(255, 200, 120));
-            DrawFoot(dyn, renderPos + new Vector3(0f, 0.08f, 0f) - vis.fwd * ShoulderOffset, renderYaw, new Color(150, 160, 190));
+            DrawHand(dyn, renderPos + new Vector3(0f, 0.1f, 0f) + vis.fwd * 0.45f, renderYaw, new Color(255, 200, 120));
+            DrawFoot(dyn, renderPos + new Vector3(0f, 0.08f, 0f) - vis.fwd * 0.45f, renderYaw, new Color(150, 160, 190));
             goto skillTint; // the Invincible tint and the Cloak below still apply
         }
 
@@ -433,10 +433,10 @@ public sealed partial class ClientGame : Game
                 // Eject casings once when crossing 30% of the reload.
                 if (vis.PrevReloadFrac < 0.30f && reloadFrac >= 0.30f)
                 {
-                    SpawnBurst(targetHandR - new Vector3(0f, 0.15f, 0f), -Vector3.Up, 1, new Color(70, 74, 95), 1.4f, 0.5f, 0.05f, ShoulderOffset);
+                    SpawnBurst(targetHandR - new Vector3(0f, 0.15f, 0f), -Vector3.Up, 1, new Color(70, 74, 95), 1.4f, 0.5f, 0.05f, 0.45f);
                     if (isRevolver)
                     {
-                        SpawnBurst(targetHandL - new Vector3(0f, 0.15f, 0f), -Vector3.Up, 1, new Color(70, 74, 95), 1.4f, 0.5f, 0.05f, ShoulderOffset);
+                        SpawnBurst(targetHandL - new Vector3(0f, 0.15f, 0f), -Vector3.Up, 1, new Color(70, 74, 95), 1.4f, 0.5f, 0.05f, 0.45f);
                     }
                 }
                 vis.PrevReloadFrac = reloadFrac;
@@ -506,7 +506,7 @@ public sealed partial class ClientGame : Game
                     {
                         float ang = r / 12f * MathF.PI * 2f;
                         var ringDir = perpX * MathF.Cos(ang) + perpY * MathF.Sin(ang);
-                        SpawnBurst(shotHit, ringDir, 1, new Color(130, 225, 255), CamDistance, 0.6f, 0.06f, 0.30f);
+                        SpawnBurst(shotHit, ringDir, 1, new Color(130, 225, 255), 3.5f, 0.6f, 0.06f, 0.30f);
                     }
                     SpawnBurst(shotHit, -shotDir, 6, Color.White, 2f, 1.6f, 0.05f, 0.22f);
                     AddShake(0.09f);
@@ -598,7 +598,7 @@ public sealed partial class ClientGame : Game
                         {
                             float embArc = time * 11f + em * MathF.PI / 2f;
                             var embPos = renderPos + new Vector3(0f, 0.62f, 0f)
-                                + vis.right * (MathF.Cos(embArc) * ShoulderOffset) + Vector3.Up * (MathF.Sin(embArc) * 0.45f);
+                                + vis.right * (MathF.Cos(embArc) * 0.45f) + Vector3.Up * (MathF.Sin(embArc) * 0.45f);
                             SpawnBurst(embPos, -vis.fwd, 1, new Color(255, 215, 80), 3.8f, 0.25f, 0.055f, 0.28f);
                         }
                     }
@@ -653,8 +653,8 @@ public sealed partial class ClientGame : Game
                         targetHandL = Vector3.Lerp(bc + vis.fwd * 0.1f - new Vector3(0f, 0.32f, 0f), bc + vis.fwd * 0.34f + new Vector3(0f, 0.6f, 0f), dartProgress);
                         targetHandR = bc - vis.fwd * 0.15f + vis.right * 0.3f;
                         DrawUppercutArc(dyn, bc, yaw, dartProgress, spec.Range * 0.9f);
-                        var cloudPos = renderPos + vis.fwd * ShoulderOffset + new Vector3(0f, 0.3f + dartProgress * 0.8f, 0f);
-                        SpawnBurst(cloudPos, Vector3.Up, 4, new Color(90, 180, 255), CamDistance, 0.7f, 0.07f, 0.35f);
+                        var cloudPos = renderPos + vis.fwd * 0.45f + new Vector3(0f, 0.3f + dartProgress * 0.8f, 0f);
+                        SpawnBurst(cloudPos, Vector3.Up, 4, new Color(90, 180, 255), 3.5f, 0.7f, 0.07f, 0.35f);
                         SpawnBurst(cloudPos, Vector3.Up, 2, Color.White, 2.2f, 0.5f, 0.05f, 0.25f);
                     }
                     else if (ps.CurrentAttack == AttackKind.StrongCombo) // strong combo spin ribbon
@@ -672,7 +672,7 @@ public sealed partial class ClientGame : Game
                         var (sideAmt, fwdAmt) = ps.ComboIndex switch
                         {
                             2 => (0.62f, -0.08f),
-                            3 => (-0.06f, ShoulderOffset),
+                            3 => (-0.06f, 0.45f),
                             _ => (0.32f, 0.02f),
                         };
                         DrawSlashSweep(dyn, bc, yaw, in spec, hammerProgress, hammerSign, sideAmt, fwdAmt);
@@ -684,11 +684,11 @@ public sealed partial class ClientGame : Game
                     var neutralHand = bc + new Vector3(0f, -0.12f, 0f);
                     if (verticalDash || isAerial)
                     {
-                        targetHandL = Vector3.Lerp(bc + vis.fwd * ShoulderOffset, neutralHand - vis.right * 0.42f, t);
+                        targetHandL = Vector3.Lerp(bc + vis.fwd * 0.45f, neutralHand - vis.right * 0.42f, t);
                     }
                     if (!verticalDash || isAerial)
                     {
-                        targetHandR = Vector3.Lerp(bc + vis.fwd * ShoulderOffset, neutralHand + vis.right * 0.42f, t);
+                        targetHandR = Vector3.Lerp(bc + vis.fwd * 0.45f, neutralHand + vis.right * 0.42f, t);
                     }
                     break;
                 }
