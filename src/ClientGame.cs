@@ -111,7 +111,7 @@ public sealed partial class ClientGame : Game
                     case AttackPhase.Active:
                     {
                         float t = Math.Min(1f, ps.AttackTime / attackSpec.Active);
-                        renderYaw += -1.2f + 26.332743f * t; // fast multi-turn spin
+                        renderYaw += -1.2f + (MathF.PI * 2f * 4f + 1.2f) * t; // fast multi-turn spin
                         crouchOffset = 0.22f;
                         break;
                     }

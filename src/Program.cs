@@ -117,17 +117,17 @@ public sealed partial class ClientGame : Game
 
         // glowing cylinder block
         float pulse = 0.5f + 0.5f * MathF.Sin(time * 4.5f);
-        AddOrientedBox(dyn, T(grip + dir * 0.113749996f), new Vector3(0.034f, 0.038f, 0.030f) * S, yaw,
+        AddOrientedBox(dyn, T(grip + dir * (0.065f * S)), new Vector3(0.034f, 0.038f, 0.030f) * S, yaw,
             Color.Lerp(glow, Color.White, pulse * 0.5f));
 
         // three blocky barrels on this prop
-        AddOrientedBox(dyn, T(grip + dir * 0.18374999f), new Vector3(0.028f, 0.032f, 0.018f) * S, yaw, hull); // barrel 1 extension
-        AddOrientedBox(dyn, T(grip + dir * 0.26250002f), new Vector3(0.020f, 0.022f, 0.040f) * S, yaw, dark); // barrel 2 extension
-        AddOrientedBox(dyn, T(grip + dir * 0.36749998f), new Vector3(0.017f, 0.019f, 0.035f) * S, yaw, hull); // barrel 3 extension
-        AddOrientedBox(dyn, T(grip + dir * 0.45499998f), new Vector3(0.013f, 0.013f, 0.014f) * S, yaw,
+        AddOrientedBox(dyn, T(grip + dir * (0.105f * S)), new Vector3(0.028f, 0.032f, 0.018f) * S, yaw, hull); // barrel 1 extension
+        AddOrientedBox(dyn, T(grip + dir * (0.15f * S)), new Vector3(0.020f, 0.022f, 0.040f) * S, yaw, dark); // barrel 2 extension
+        AddOrientedBox(dyn, T(grip + dir * (0.21f * S)), new Vector3(0.017f, 0.019f, 0.035f) * S, yaw, hull); // barrel 3 extension
+        AddOrientedBox(dyn, T(grip + dir * (0.26f * S)), new Vector3(0.013f, 0.013f, 0.014f) * S, yaw,
             Color.Lerp(glow, Color.White, pulse)); // muzzle nozzle
         // Ejector port indicator
-        AddOrientedBox(dyn, T(grip + dir * 0.26250002f + up * 0.07f), new Vector3(0.009f, 0.010f, 0.030f) * S, yaw, dark);
+        AddOrientedBox(dyn, T(grip + dir * (0.15f * S) + up * 0.07f), new Vector3(0.009f, 0.010f, 0.030f) * S, yaw, dark);
     }
 
     private static void DrawBlade(List<VertexPositionColor> dyn, Vector3 hand, Vector3 dir,
