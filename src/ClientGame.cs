@@ -176,7 +176,7 @@ public sealed partial class ClientGame : Game
             else // NormalCombo
             {
                 float comboDir = ps.ComboIndex % 2 == 0 ? 1f : -1f;
-                float fell = ps.ComboIndex == 3 ? 1.8f : 1.5f;
+                float followThrough = ps.ComboIndex == 3 ? 1.8f : 1.5f;
                 switch (ps.AttackPhase)
                 {
                     case AttackPhase.Startup:
@@ -190,7 +190,7 @@ public sealed partial class ClientGame : Game
                     case AttackPhase.Active:
                     {
                         float t = EaseOutCubic(MathF.Min(1f, ps.AttackTime / attackSpec.Active));
-                        renderYaw += MathHelper.Lerp(-1.25f, fell, t) * comboDir; // same travel direction as the windup
+                        renderYaw += MathHelper.Lerp(-1.25f, followThrough, t) * comboDir; // same travel direction as the windup
                         lungeForward = 0.24f * MathF.Sin(t * MathF.PI);
                         if (ps.ComboIndex == 2) { crouchOffset = MathHelper.Lerp(0.1f, 0.22f, t); }
                         if (ps.ComboIndex == 3)
@@ -202,7 +202,7 @@ public sealed partial class ClientGame : Game
                     default:
                     {
                         float t = EaseInOutCubic(MathF.Min(1f, ps.AttackTime / attackSpec.Recovery));
-                        renderYaw += MathHelper.Lerp(fell, 0f, t) * comboDir;
+                        renderYaw += MathHelper.Lerp(followThrough, 0f, t) * comboDir;
                         if (ps.ComboIndex == 2) { crouchOffset = 0.22f * (1f - t); }
                         if (ps.ComboIndex == 3) { crouchOffset = -0.14f * (1f - t); }
                         break;
@@ -261,16 +261,16 @@ public sealed partial class ClientGame : Game
         vis.SwingAmp += (targetSwing - vis.SwingAmp) * Math.Min(1f, dt * 10f);
         bool wallRunning = ps.State == MovementState.WallRun;
         bool airborne = ps.State == MovementState.Airborne || wallRunning;
-        bool wallJumping = ps.State == MovementState.Dodge;
-        bool pressed = wallRunning || (airborne && ps.TouchingWall);
+        bool dodging = ps.State == MovementState.Dodge;
+        bool againstWall = wallRunning || (airborne && ps.TouchingWall);
 
         vis.acroPitch = 0f;
         vis.acroRoll = 0f;
-        if (wallJumping)
+        if (dodging)
         {
-            float dt2 = Math.Clamp(ps.StateTime / SimConfig.DodgeDuration, 0f, 1f);
+            float dodgeProgress = Math.Clamp(ps.StateTime / SimConfig.DodgeDuration, 0f, 1f);
             float sign = Vector3.Dot(new Vector3(ps.DodgeDirX, 0f, ps.DodgeDirZ), vis.right) >= 0f ? 1f : -1f;
-            vis.acroRoll = -sign * dt2 * MathF.PI * 2f;
+            vis.acroRoll = -sign * dodgeProgress * MathF.PI * 2f;
         }
         else if (ps.State == MovementState.Airborne)
         {
@@ -354,7 +354,7 @@ public sealed partial class ClientGame : Game
         const float footR = 0.1f;
 
         Vector3 targetHandL, targetHandR, targetFootL, targetFootR;
-        if (wallJumping)
+        if (dodging)
         {
             targetHandL = bc - vis.right * 0.62f;
             targetHandR = bc + vis.right * 0.62f;
@@ -371,8 +371,8 @@ public sealed partial class ClientGame : Game
         }
         else if (airborne)
         {
-            bool slaActive = ps.State == MovementState.Airborne && ps.AirborneFromJump && !ps.JumpStartedFromSprint;
-            if (slaActive)
+            bool flipping = ps.State == MovementState.Airborne && ps.AirborneFromJump && !ps.JumpStartedFromSprint;
+            if (flipping)
             {
                 targetFootL = bc + new Vector3(0f, -0.40f, 0f) - vis.right * 0.06f;
                 targetFootR = bc + new Vector3(0f, -0.40f, 0f) + vis.right * 0.06f;
@@ -387,7 +387,7 @@ public sealed partial class ClientGame : Game
                 targetHandL = bc + new Vector3(0f, 0.18f, 0f) - vis.right * 0.45f - vis.fwd * 0.08f;
                 targetHandR = bc + new Vector3(0f, 0.18f, 0f) + vis.right * 0.45f - vis.fwd * 0.08f;
 
-                if (pressed) // hands reach toward the touched wall
+                if (againstWall) // hands reach toward the touched wall
                 {
                     var into = new Vector3(-ps.WallNormal.X, 0f, -ps.WallNormal.Z);
                     targetHandL += into * 0.22f;
@@ -417,14 +417,14 @@ public sealed partial class ClientGame : Game
             float reloadDuration = Ranged.ReloadTime(w);
             bool reloading = ps.ReloadTimer > 0f;
             bool justFired = _world.Tick - ps.LastShotTick < 25;
-            bool armsFree = !wallJumping && !wallRunning && ps.Condition == ConditionType.None;
+            bool armsFree = !dodging && !wallRunning && ps.Condition == ConditionType.None;
 
             if (armsFree && reloading) // tucked reload pose
             {
                 float reloadFrac = 1f - ps.ReloadTimer / reloadDuration;
                 // Spin the gun through the reload.
-                float spinTurns = reloadFrac * MathF.PI * 2f * 4f;
-                muzzle = Vector3.Normalize(vis.fwd * MathF.Cos(spinTurns) + Vector3.Up * MathF.Sin(spinTurns));
+                float spinAngle = reloadFrac * MathF.PI * 2f * 4f;
+                muzzle = Vector3.Normalize(vis.fwd * MathF.Cos(spinAngle) + Vector3.Up * MathF.Sin(spinAngle));
                 targetHandR = bc - vis.fwd * 0.28f + vis.right * 0.36f - new Vector3(0f, 0.06f, 0f);
                 // Revolver: both hands tucked; otherwise the off-hand sits lower.
                 targetHandL = isRevolver
@@ -536,33 +536,33 @@ public sealed partial class ClientGame : Game
         {
             var spec = Melee.Get(ps.ActiveWeapon, ps.CurrentAttack, ps.ComboIndex);
             bool isDash = ps.CurrentAttack == AttackKind.Dash;
-            bool verticalDash = ps.CurrentAttack == AttackKind.NormalCombo && ps.ComboIndex % 2 == 1;
-            bool isAerial = (isDash) ||
+            bool leftHandSwing = ps.CurrentAttack == AttackKind.NormalCombo && ps.ComboIndex % 2 == 1;
+            bool bothHands = (isDash) ||
                             (ps.CurrentAttack == AttackKind.NormalCombo && ps.ComboIndex == 3) ||
                             (ps.CurrentAttack == AttackKind.StrongCombo);
-            bool isDodge = ps.CurrentAttack == AttackKind.Aerial;
-            bool isStrikeIntro = ps.CurrentAttack == AttackKind.StrongCombo && ps.ActiveWeapon == WeaponType.Gauntlet;
+            bool isAerial = ps.CurrentAttack == AttackKind.Aerial;
+            bool isUppercut = ps.CurrentAttack == AttackKind.StrongCombo && ps.ActiveWeapon == WeaponType.Gauntlet;
 
             switch (ps.AttackPhase)
             {
                 case AttackPhase.Startup:
-                    if (isDodge)
+                    if (isAerial)
                     {
                         targetHandL = bc + new Vector3(0f, -0.3f, 0f) - vis.right * 0.09f + vis.fwd * 0.12f;
                         targetHandR = bc + new Vector3(0f, -0.3f, 0f) + vis.right * 0.09f + vis.fwd * 0.12f;
                         SpawnBurst(renderPos + new Vector3(0f, 1.2f, 0f), Vector3.Up, 1, new Color(140, 220, 255), 0.8f, 0.4f, 0.05f, 0.22f);
                     }
-                    else if (isStrikeIntro) // hands settle together in front
+                    else if (isUppercut) // hands settle together in front
                     {
                         targetHandL = bc + vis.fwd * 0.05f - new Vector3(0f, 0.32f, 0f);
                         targetHandR = bc - vis.fwd * 0.25f + vis.right * 0.3f;
                     }
-                    else if (isAerial)
+                    else if (bothHands)
                     {
                         targetHandL = bc - vis.fwd * 0.28f - vis.right * 0.3f;
                         targetHandR = bc - vis.fwd * 0.28f + vis.right * 0.3f;
                     }
-                    else if (verticalDash)
+                    else if (leftHandSwing)
                     {
                         targetHandL = bc - vis.fwd * 0.3f - vis.right * 0.35f;
                     }
@@ -602,12 +602,12 @@ public sealed partial class ClientGame : Game
                             SpawnBurst(embPos, -vis.fwd, 1, new Color(255, 215, 80), 3.8f, 0.25f, 0.055f, 0.28f);
                         }
                     }
-                    else if (isAerial)
+                    else if (bothHands)
                     {
                         targetHandL = bc + vis.fwd * 0.62f - vis.right * 0.12f;
                         targetHandR = bc + vis.fwd * 0.68f + vis.right * 0.12f;
                     }
-                    else if (verticalDash)
+                    else if (leftHandSwing)
                     {
                         targetHandL = bc + vis.fwd * 0.72f - vis.right * 0.06f;
                     }
@@ -616,19 +616,19 @@ public sealed partial class ClientGame : Game
                         targetHandR = bc + vis.fwd * 0.72f + vis.right * 0.06f;
                     }
 
-                    if (isDodge)
+                    if (isAerial)
                     {
                         if (vis.PrevAttackPhase != AttackPhase.Active)
                         {
                             // Impact ring on the Startup-to-Active phase edge
-                            var dodgeOrigin = new Vector3(renderPos.X, renderPos.Y + 0.15f, renderPos.Z);
+                            var slamOrigin = new Vector3(renderPos.X, renderPos.Y + 0.15f, renderPos.Z);
                             for (int burstIndex = 0; burstIndex < 16; burstIndex++)
                             {
                                 float burstAngle = burstIndex / 16f * MathF.PI * 2f;
                                 var burstDir = new Vector3(MathF.Sin(burstAngle), 0.12f, MathF.Cos(burstAngle));
-                                SpawnBurst(dodgeOrigin, burstDir, 1, new Color(255, 210, 90), 4.5f, 0.4f, 0.09f, 0.45f);
+                                SpawnBurst(slamOrigin, burstDir, 1, new Color(255, 210, 90), 4.5f, 0.4f, 0.09f, 0.45f);
                             }
-                            SpawnBurst(dodgeOrigin, Vector3.Up, 8, Color.White, 2.2f, 1.8f, 0.06f, 0.3f);
+                            SpawnBurst(slamOrigin, Vector3.Up, 8, Color.White, 2.2f, 1.8f, 0.06f, 0.3f);
                             AddShake(0.13f); // camera shake on the Aerial slam startup→active edge
                         }
                         var slamProgress = Math.Min(1f, ps.AttackTime / spec.Active);
@@ -647,13 +647,13 @@ public sealed partial class ClientGame : Game
                             DrawImpactDisc(dyn, renderPos, spec.Range * slamProgress);
                         }
                     }
-                    else if (isStrikeIntro) // uppercut: lead hand rises while the other trails back
+                    else if (isUppercut) // uppercut: lead hand rises while the other trails back
                     {
-                        float dartProgress = EaseOutCubic(Math.Min(1f, ps.AttackTime / spec.Active));
-                        targetHandL = Vector3.Lerp(bc + vis.fwd * 0.1f - new Vector3(0f, 0.32f, 0f), bc + vis.fwd * 0.34f + new Vector3(0f, 0.6f, 0f), dartProgress);
+                        float uppercutProgress = EaseOutCubic(Math.Min(1f, ps.AttackTime / spec.Active));
+                        targetHandL = Vector3.Lerp(bc + vis.fwd * 0.1f - new Vector3(0f, 0.32f, 0f), bc + vis.fwd * 0.34f + new Vector3(0f, 0.6f, 0f), uppercutProgress);
                         targetHandR = bc - vis.fwd * 0.15f + vis.right * 0.3f;
-                        DrawUppercutArc(dyn, bc, yaw, dartProgress, spec.Range * 0.9f);
-                        var cloudPos = renderPos + vis.fwd * 0.45f + new Vector3(0f, 0.3f + dartProgress * 0.8f, 0f);
+                        DrawUppercutArc(dyn, bc, yaw, uppercutProgress, spec.Range * 0.9f);
+                        var cloudPos = renderPos + vis.fwd * 0.45f + new Vector3(0f, 0.3f + uppercutProgress * 0.8f, 0f);
                         SpawnBurst(cloudPos, Vector3.Up, 4, new Color(90, 180, 255), 3.5f, 0.7f, 0.07f, 0.35f);
                         SpawnBurst(cloudPos, Vector3.Up, 2, Color.White, 2.2f, 0.5f, 0.05f, 0.25f);
                     }
@@ -667,26 +667,26 @@ public sealed partial class ClientGame : Game
                     }
                     else if (ps.CurrentAttack == AttackKind.NormalCombo)
                     {
-                        var hammerSign = ps.ComboIndex % 2 == 0 ? 1f : -1f;
-                        var hammerProgress = Math.Min(1f, ps.AttackTime / spec.Active);
-                        var (sideAmt, fwdAmt) = ps.ComboIndex switch
+                        var swingSign = ps.ComboIndex % 2 == 0 ? 1f : -1f;
+                        var swingProgress = Math.Min(1f, ps.AttackTime / spec.Active);
+                        var (innerY, outerY) = ps.ComboIndex switch
                         {
                             2 => (0.62f, -0.08f),
                             3 => (-0.06f, 0.45f),
                             _ => (0.32f, 0.02f),
                         };
-                        DrawSlashSweep(dyn, bc, yaw, in spec, hammerProgress, hammerSign, sideAmt, fwdAmt);
+                        DrawSlashSweep(dyn, bc, yaw, in spec, swingProgress, swingSign, innerY, outerY);
                     }
                     break;
                 case AttackPhase.Recovery:
                 {
                     var t = Math.Min(1f, ps.AttackTime / spec.Recovery);
                     var neutralHand = bc + new Vector3(0f, -0.12f, 0f);
-                    if (verticalDash || isAerial)
+                    if (leftHandSwing || bothHands)
                     {
                         targetHandL = Vector3.Lerp(bc + vis.fwd * 0.45f, neutralHand - vis.right * 0.42f, t);
                     }
-                    if (!verticalDash || isAerial)
+                    if (!leftHandSwing || bothHands)
                     {
                         targetHandR = Vector3.Lerp(bc + vis.fwd * 0.45f, neutralHand + vis.right * 0.42f, t);
                     }
@@ -705,10 +705,10 @@ public sealed partial class ClientGame : Game
         vis.SFootL = Damp(vis.SFootL, targetFootL, poseK + 6f, dt); targetFootL = vis.SFootL;
         vis.SFootR = Damp(vis.SFootR, targetFootR, poseK + 6f, dt); targetFootR = vis.SFootR;
 
-        var handPrimary = vis.bd(targetHandL);
-        var handOff = vis.bd(targetHandR);
-        DrawHand(dyn, handPrimary, renderYaw, skinCol);
-        DrawHand(dyn, handOff, renderYaw, skinCol);
+        var handL = vis.bd(targetHandL);
+        var handR = vis.bd(targetHandR);
+        DrawHand(dyn, handL, renderYaw, skinCol);
+        DrawHand(dyn, handR, renderYaw, skinCol);
         DrawFoot(dyn, vis.bd(targetFootL), renderYaw, footCol);
         DrawFoot(dyn, vis.bd(targetFootR), renderYaw, footCol);
 
@@ -738,9 +738,9 @@ public sealed partial class ClientGame : Game
         else // Melee weapon visuals
         {
             var bladeHand = ps.AttackPhase != AttackPhase.Idle && ps.CurrentAttack == AttackKind.NormalCombo && ps.ComboIndex % 2 == 1 ? targetHandL : targetHandR;
-            bool isDodgeFlip = ps.CurrentAttack == AttackKind.Aerial;
-            bool isDodgeFlipActive = isDodgeFlip && (ps.AttackPhase == AttackPhase.Startup || ps.AttackPhase == AttackPhase.Active);
-            var targetBlade = isDodgeFlipActive ? -Vector3.Up
+            bool isAerial = ps.CurrentAttack == AttackKind.Aerial;
+            bool bladeDown = isAerial && (ps.AttackPhase == AttackPhase.Startup || ps.AttackPhase == AttackPhase.Active);
+            var targetBlade = bladeDown ? -Vector3.Up
                 : ps.AttackPhase == AttackPhase.Startup ? Vector3.Up
                 : ps.AttackPhase == AttackPhase.Active ? vis.fwd
                 : horizontalVelocity.Length() > 1.5f ? Vector3.Normalize(-vis.fwd - Vector3.Up * 0.6f) : Vector3.Up;

@@ -82,10 +82,10 @@ public sealed partial class ClientGame : Game
         for (int i = 0; i < 6; i++)
         {
             float f = i / 5f;
-            float myL = (0.17f + i * 0.062f) * S;
-            var myC = charge > 0.05f && f <= charge ? Color.Lerp(glow, Color.White, charge * 0.6f) : cool;
-            AddOrientedBox(dyn, T(grip + dir * myL + up * 0.034f), new Vector3(0.010f, 0.010f, 0.028f) * S, yaw, i % 2 == 0 ? dark : hull);
-            AddOrientedBox(dyn, T(grip + dir * myL - up * 0.0204f), new Vector3(0.012f, 0.012f, 0.028f) * S, yaw, myC);
+            float along = (0.17f + i * 0.062f) * S;
+            var coilColor = charge > 0.05f && f <= charge ? Color.Lerp(glow, Color.White, charge * 0.6f) : cool;
+            AddOrientedBox(dyn, T(grip + dir * along + up * 0.034f), new Vector3(0.010f, 0.010f, 0.028f) * S, yaw, i % 2 == 0 ? dark : hull);
+            AddOrientedBox(dyn, T(grip + dir * along - up * 0.0204f), new Vector3(0.012f, 0.012f, 0.028f) * S, yaw, coilColor);
         }
         // Emitting crystal at the tip
         AddOrientedBox(dyn, T(grip + dir * 0.952f), new Vector3(0.014f, 0.014f, 0.018f) * S,
@@ -226,18 +226,18 @@ public sealed partial class ClientGame : Game
             var innerC = new Vector3(0f, 0.08f, 0f); // chest level
             var outerC = new Vector3(0f, -0.12f, 0f); // ground slashing level
 
-            var p0In = bodyC + rDir0 * halfW + innerC;
-            var p0Out = bodyC + rDir1 * halfW + innerC;
-            var p1Ground = bodyC + rDir0 * radius + outerC;
-            var p1GroundNext = bodyC + rDir1 * radius + outerC;
+            var inner0 = bodyC + rDir0 * halfW + innerC;
+            var inner1 = bodyC + rDir1 * halfW + innerC;
+            var ground0 = bodyC + rDir0 * radius + outerC;
+            var ground1 = bodyC + rDir1 * radius + outerC;
 
             Color col = Color.Lerp(dark, cyan, 0.15f + 0.85f * u1);
-            dyn.Add(new VertexPositionColor(p0In,    col));
-            dyn.Add(new VertexPositionColor(p0Out,   col));
-            dyn.Add(new VertexPositionColor(p1GroundNext, col));
-            dyn.Add(new VertexPositionColor(p0In,    col));
-            dyn.Add(new VertexPositionColor(p1GroundNext, col));
-            dyn.Add(new VertexPositionColor(p1Ground,  col));
+            dyn.Add(new VertexPositionColor(inner0, col));
+            dyn.Add(new VertexPositionColor(inner1, col));
+            dyn.Add(new VertexPositionColor(ground1, col));
+            dyn.Add(new VertexPositionColor(inner0, col));
+            dyn.Add(new VertexPositionColor(ground1, col));
+            dyn.Add(new VertexPositionColor(ground0, col));
         }
     }
 
