@@ -113,7 +113,7 @@ public sealed partial class ClientGame : Game
         for (int row = -2; row <= 2; row++)
             for (int col = -2; col <= 2; col++)
             {
-                if (System.Math.Abs(row) == 2 && System.Math.Abs(col) == 2) continue;
+                if (Math.Abs(row) == 2 && Math.Abs(col) == 2) continue;
                 var pos = center + right * (col * 0.105f) + new Vector3(0, row * 0.105f, 0);
                 var c = ((row + col) & 1) == 0
                     ? Color.Lerp(new Color(70, 160, 245), new Color(140, 220, 255), pulse)
@@ -161,7 +161,7 @@ public sealed partial class ClientGame : Game
         if (ps.AnchorPhase == 1)
         {
             // Charging rope toward the looked-at spot
-            Vector3 look = ps.Id == _player!.Id
+            Vector3 look = ps.Id == _player.Id
                 ? new(MathF.Sin(_yaw) * MathF.Cos(_pitch), MathF.Sin(_pitch), MathF.Cos(_yaw) * MathF.Cos(_pitch))
                 : fwd;
             const int dots = 10;

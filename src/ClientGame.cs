@@ -519,7 +519,6 @@ public sealed partial class ClientGame : Game
             }
         }
 
-        {
         if (recoilPulse > 0f && ps.AttackPhase == AttackPhase.Idle)
         {
             targetHandL = bc - vis.right * (0.46f + 0.1f * recoilPulse) + new Vector3(0f, 0.2f * recoilPulse, 0f) + recoilDir * (0.1f * recoilPulse);
@@ -781,7 +780,6 @@ public sealed partial class ClientGame : Game
                 var tip = bladeHand + targetBlade * 0.72f;
                 SpawnBurst(vis.bd(tip), targetBlade, 1, new Color(180, 230, 255), 0.6f, 0.4f, 0.05f, 0.18f);
             }
-        }
         }
         skillTint:
         // Invincible: all-black tint over every vertex of this character (skipped during hit flash).
